@@ -4,9 +4,10 @@ using Rendario.Applications.Perseus.Base;
 using Maps.Common;
 using Maps.Common.Extensions;
 using Maps.Common.PerseusBase;
-using Maps.Plugin.Aldalix.Manager;
-using Maps.Plugin.Aldalix.Manager.Interfaces;
-using Maps.Plugin.Aldalix.Manager.Jobs;
+using Maps.Plugin.Phenom.Manager;
+using Maps.Plugin.Phenom.Manager.Interfaces;
+using Maps.Plugin.Phenom.Manager.Jobs;
+using Maps.Plugin.Phenom.ViewModels;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
@@ -18,7 +19,7 @@ namespace Maps.Plugin.Aldalix.ViewModels
 {
 	public class TileSetEditViewModel : TileSetEditViewModelBase
 	{
-		private readonly IAldalixTileLayerManager           tileLayerManager;
+		private readonly IPhenomTileLayerManager           tileLayerManager;
 		private readonly ISystemLockService                systemLockService;
 		private readonly IDispatcherService                dispatcherService;
 		private readonly IJobControlTimeEstimationContainerService jobEstimationService;
@@ -26,11 +27,11 @@ namespace Maps.Plugin.Aldalix.ViewModels
 
 		private TimeSpan? estimatedAcquisitionTime;
 
-		public TileSetEditViewModel(AldalixMicroscopeManager microscopeManager,
-		                            IAldalixTileLayerManager tileLayerManager,
+		public TileSetEditViewModel(PhenomMicroscopeManager microscopeManager,
+		                            IPhenomTileLayerManager tileLayerManager,
 		                            IServiceLocator serviceFactory,
 		                            ITileLayer tileLayer,
-		                            ITileLayerDataCache<AldalixAcquisitionParameters> tileLayerDataCache) : 
+		                            ITileLayerDataCache<PhenomAcquisitionParameters> tileLayerDataCache) : 
 			
 			base(microscopeManager, 
 			     tileLayerManager, 
@@ -143,7 +144,7 @@ namespace Maps.Plugin.Aldalix.ViewModels
 
 		protected override void HandlePropertyChanged(string propertyName)
 		{
-			if (propertyName == nameof(FrameCount) || 
+			if (propertyName == nameof(AcquisitionParameters.FrameCount) || 
 			    propertyName == nameof(AcquisitionParameters.Resolution))
 			{
 				UpdateSingleImageTimeNeeded();
@@ -247,7 +248,7 @@ namespace Maps.Plugin.Aldalix.ViewModels
 			DisplayHfwLimitWarning = AcquisitionParameters != null &&
 			                         !CurrentTileLayer.AllTilesAreAcquired &&
 			                         !TileLayerLimits.SafeHwLimits.ValueIsInLimits(AcquisitionParameters.Hfw) &&
-			                         !HasAnyErrors(nameof(IAldalixTileLayer.TileHfw));
+			                         !HasAnyErrors(nameof(ITileLayer.TileHfw));
 		}
 
 		private void DebounceEventHandler(object sender, EventArgs e)

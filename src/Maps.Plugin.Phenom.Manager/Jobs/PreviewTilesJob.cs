@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Threading;
+using Maps.Common.PerseusBase;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Services.Layers.DataCache;
+
+namespace Maps.Plugin.Phenom.Manager.Jobs
+{
+    /// <summary>
+    /// Acquires a preview image of some tiles of a tile layer, with the layer's parameters.
+    /// </summary>
+    public class PreviewTilesJob : IAcquisitionJob
+    {
+        public PreviewTilesJob()
+        {
+        }
+
+        public PreviewTilesJob(ITileLayer tileLayer, IEnumerable<ITile> tiles)
+        {
+            TileLayer = tileLayer;
+            Tiles = tiles.ToList();
+        }
+
+        public Guid Guid { get; } = Guid.NewGuid();
+
+        protected ITileLayer TileLayer { get; }
+
+        protected IReadOnlyList<ITile> Tiles { get; }
+
+        protected PhenomMicroscopeManager MicroscopeManager { get; } = MapsServices.GetService<PhenomMicroscopeManager>();
+
+        public bool Contains(Guid layerGuid)
+        {
+            return TileLayer?.Guid == layerGuid;
+        }
+
+        public virtual void Execute(CancellationToken cancellationToken)
+        {
+            var parameters = SetUpMicroscope();
+            foreach (var tile in Tiles)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                using (var image = AcquireTile(tile, parameters))
+                {
+                    tile.SetImage(image, false);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sets the microscope to the layer's parameters, at the layer's tile HFW.
+        /// </summary>
+        protected PhenomAcquisitionParameters SetUpMicroscope()
+        {
+            var parameters = MapsServices.GetService<ITileLayerDataCache<PhenomAcquisitionParameters>>().GetParameters(TileLayer);
+            MicroscopeManager.SetAcquisitionParameters(parameters);
+            MicroscopeManager.SetScanrate(parameters);
+            MicroscopeManager.Phenom.FieldWidth = TileLayer.TileHfw.Meters;
+            return parameters;
+        }
+
+        /// <summary>
+        /// Moves to the tile, focuses as the layer's focus strategy tells and acquires the tile's image.
+        /// </summary>
+        protected Bitmap AcquireTile(ITile tile, PhenomAcquisitionParameters parameters)
+        {
+            var phenom = MicroscopeManager.Phenom;
+            phenom.MoveTo(tile.Position.X.Meters, tile.Position.Y.Meters);
+            var workingDistance = parameters.FocusSettings.GetWorkingDistance(tile.Position);
+            if (workingDistance.HasValue)
+            {
+                phenom.WD = workingDistance.Value;
+            }
+            return phenom.SemAcquireImage();
+        }
+    }
+}

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Maps;
+using Maps.Plugin.Phenom;
+using Maps.Plugin.Phenom.Manager;
+using Maps.Plugins.Services.Layers;
+using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
+using PhenomWorld.Net;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Maps.Plugin.Phenom.Tests
+{
+    /// <summary>
+    /// The host with two simulated instruments, the first asking a user and password, and the plug-in it starts.
+    /// </summary>
+    internal sealed class PluginFixture : IDisposable
+    {
+        public const string Instruments = "MVE0101=localhost,maps,phenom;MVE0202=localhost:2";
+
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "phenom-tests", Guid.NewGuid().ToString("N"));
+
+        public PluginFixture(string answers = "", bool connect = true, bool openProject = true)
+        {
+            Host = new MapsHost(folder, Instruments, Output, new StringReader(answers));
+            Plugin = new PhenomPlugin(Host.Services);
+            if (openProject)
+            {
+                Project = Host.OpenProject("Project");
+            }
+            if (connect)
+            {
+                Assert.True(Plugin.InstrumentsManager.ConnectToPhenom(Instrument, "maps", "phenom", false, false));
+            }
+        }
+
+        public StringWriter Output { get; } = new StringWriter();
+        public MapsHost Host { get; }
+        public PhenomPlugin Plugin { get; private set; }
+        public Project Project { get; }
+        public PhenomWorld.Net.Phenom Phenom => PhenomWorld.Net.Phenom.Instruments[0];
+        public PhenomInstrument Instrument => new PhenomInstrument("MVE0101", "MVE0101", "localhost", null);
+
+        /// <summary>
+        /// The content of the open dialog with the caption, if any.
+        /// </summary>
+        public T OpenDialog<T>(string caption) where T : class =>
+            Host.Dialogs.OpenDialogs.OfType<CustomContentDialogViewModel<object>>().Where(dialog => dialog.Caption == caption)
+                .Select(dialog => dialog.Content as T).FirstOrDefault();
+
+        /// <summary>
+        /// A new start of the plug-in on the same host, as MAPS starts it again.
+        /// </summary>
+        public PhenomPlugin Restart()
+        {
+            Plugin.MicroscopeManager.SetPhenom(null);
+            Plugin = new PhenomPlugin(Host.Services);
+            Plugin.StartAsync().Wait();
+            return Plugin;
+        }
+
+        public static void WaitUntil(Func<bool> condition)
+        {
+            for (var i = 0; i < 200 && !condition(); i++)
+            {
+                Thread.Sleep(25);
+            }
+            Assert.True(condition());
+        }
+
+        public void Dispose()
+        {
+            Plugin.MicroscopeManager.SetPhenom(null);
+            Directory.Delete(folder, true);
+        }
+    }
+}
