@@ -6,7 +6,6 @@ using Maps;
 using Maps.Plugin.Phenom;
 using Maps.Plugin.Phenom.Manager;
 using Maps.Plugins.Services.Layers;
-using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
 using PhenomWorld.Net;
 using Xunit;
 
@@ -48,8 +47,8 @@ namespace Maps.Plugin.Phenom.Tests
         /// The content of the open dialog with the caption, if any.
         /// </summary>
         public T OpenDialog<T>(string caption) where T : class =>
-            Host.Dialogs.OpenDialogs.OfType<CustomContentDialogViewModel<object>>().Where(dialog => dialog.Caption == caption)
-                .Select(dialog => dialog.Content as T).FirstOrDefault();
+            Host.Dialogs.OpenDialogs.ToList().Where(dialog => dialog.Caption == caption)
+                .Select(dialog => dialog.GetType().GetProperty("Content")?.GetValue(dialog) as T).FirstOrDefault(content => content != null);
 
         /// <summary>
         /// A new start of the plug-in on the same host, as MAPS starts it again.
