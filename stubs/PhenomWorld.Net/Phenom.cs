@@ -367,16 +367,16 @@ namespace PhenomWorld.Net
 
         private double Signal(double x, double y, double step, double detail)
         {
-            var dx = Sample.Material(x + step, y, detail) - Sample.Material(x - step, y, detail);
-            var dy = Sample.Material(x, y + step, detail) - Sample.Material(x, y - step, detail);
+            double Dx() => Sample.Material(x + step, y, detail) - Sample.Material(x - step, y, detail);
+            double Dy() => Sample.Material(x, y + step, detail) - Sample.Material(x, y - step, detail);
             switch (Detector)
             {
                 case DetectorType.TopoA:
-                    return 0.5 + 4 * dx;
+                    return 0.5 + 4 * Dx();
                 case DetectorType.TopoB:
-                    return 0.5 + 4 * dy;
+                    return 0.5 + 4 * Dy();
                 case DetectorType.Sed:
-                    return 0.3 + 4 * (Math.Abs(dx) + Math.Abs(dy));
+                    return 0.3 + 4 * (Math.Abs(Dx()) + Math.Abs(Dy()));
                 default:
                     return Sample.Material(x, y, detail);
             }

@@ -3,10 +3,14 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Maps;
+using Maps.Common.PerseusBase;
+using Maps.Common.Services;
 using Maps.Plugin.Phenom;
 using Maps.Plugin.Phenom.Manager;
 using Maps.Plugins.Services.Layers;
+using Maps.Plugins.Services.Layers.DataCache;
 using PhenomWorld.Net;
+using Rendario.Applications.Perseus.Base.Types;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -51,6 +55,25 @@ namespace Maps.Plugin.Phenom.Tests
                 .Select(dialog => dialog.GetType().GetProperty("Content")?.GetValue(dialog) as T).FirstOrDefault(content => content != null);
 
         /// <summary>
+        /// A Phenom tile layer of the project, around the stage's origin, with small tiles.
+        /// </summary>
+        public TileLayer AddTileLayer(uint columns = 3, uint rows = 3)
+        {
+            var layer = Project.AddLayer(new TileLayer("Tile set", PluginGuidHolder.Guid, new Position(Length.FromMeters(0), Length.FromMeters(0)),
+                columns, rows, Length.FromMeters(50e-6), 0.1, new ScanResolution(456, 456)));
+            MapsServices.GetService<ITileLayerDataCache<PhenomAcquisitionParameters>>().GetParameters(layer).Resolution = new ScanResolution(456, 456);
+            return layer;
+        }
+
+        /// <summary>
+        /// Runs the action inside a job, while the job director is busy.
+        /// </summary>
+        public void WhileBusy(Action action)
+        {
+            Host.JobDirector.PreemptJob(new ProbeJob(action));
+        }
+
+        /// <summary>
         /// A new start of the plug-in on the same host, as MAPS starts it again.
         /// </summary>
         public PhenomPlugin Restart()
@@ -68,6 +91,17 @@ namespace Maps.Plugin.Phenom.Tests
                 Thread.Sleep(25);
             }
             Assert.True(condition());
+        }
+
+        private class ProbeJob : IJob
+        {
+            private readonly Action action;
+
+            public ProbeJob(Action action) => this.action = action;
+
+            public Guid Guid { get; } = Guid.NewGuid();
+
+            public void Execute(CancellationToken cancellationToken) => action();
         }
 
         public void Dispose()
