@@ -240,7 +240,7 @@ namespace PhenomWorld.Net
             Set(ref stageY, Check(y, StageRange, "Stage Y"), nameof(StageY));
         }
 
-        public TimeSpan GetScanTime(Size resolution) => TimeSpan.FromSeconds(resolution.Width * resolution.Height * PixelDwellTime);
+        public TimeSpan GetScanTime(Size resolution) => TimeSpan.FromTicks((long)(resolution.Width * resolution.Height * PixelDwellTime * TimeSpan.TicksPerSecond));
 
         public Bitmap SemAcquireImage()
         {

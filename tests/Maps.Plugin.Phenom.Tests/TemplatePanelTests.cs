@@ -1,0 +1,55 @@
+using Maps.Plugin.Phenom.Manager;
+using Maps.Plugins.Services.Layers;
+using Maps.Plugins.ViewModels;
+using PhenomWorld.Net;
+using Xunit;
+
+namespace Maps.Plugin.Phenom.Tests
+{
+    public class TemplatePanelTests
+    {
+        [Fact]
+        public void UseFlagsReachTheTemplateAndHfwIsCheckedOnlyWhileUsed()
+        {
+            using (var fixture = new PluginFixture())
+            {
+                var parameters = new PhenomAcquisitionParameters();
+                var panel = fixture.Plugin.CreateTemplatePanel(new TileSetTemplate(fixture.AddTileLayer(), parameters, false));
+
+                panel.UseFrameCount = true;
+                panel.UseHighVoltage = true;
+                Assert.True(parameters.UseFrameCount && parameters.UseHighVoltage && !parameters.UseHfw);
+
+                panel.Hfw = 5e-3;
+                Assert.Equal(5e-3, parameters.Hfw);
+                panel.UseHfw = true;
+                var refusal = Assert.Throws<ValidationException>(() => panel.Hfw = 4e-3);
+                Assert.Equal("Tile HFW must a value between 1 µm and 2000 µm.", refusal.Message);
+                panel.Hfw = 1e-3;
+                Assert.Equal(1e-3, parameters.Hfw);
+            }
+        }
+
+        [Fact]
+        public void UsedDetectorNeedingSedUsesHighVacuumAndLocksIt()
+        {
+            using (var fixture = new PluginFixture())
+            {
+                var parameters = new PhenomAcquisitionParameters { Vacuum = Vacuum.Medium };
+                var panel = fixture.Plugin.CreateTemplatePanel(new TileSetTemplate(fixture.AddTileLayer(), parameters, false));
+                var sed = panel.Presets.AvailableDetectorModes[3];
+
+                panel.DetectorModeItem = sed;
+                Assert.Equal(Vacuum.Medium, parameters.Vacuum);
+                Assert.True(panel.CanEditVacuum);
+
+                panel.DetectorModeItem = panel.Presets.AvailableDetectorModes[0];
+                panel.UseDetector = true;
+                panel.DetectorModeItem = sed;
+                Assert.True(parameters.UseVacuum);
+                Assert.Equal(Vacuum.High, parameters.Vacuum);
+                Assert.False(panel.CanEditVacuum);
+            }
+        }
+    }
+}
