@@ -59,6 +59,9 @@ namespace PhenomWorld.Net
         Task EnableSedAsync(Action<double> secondsRemaining, CancellationToken cancellationToken);
         Task SetVacuumAsync(VacuumLevel level, Action<VacuumChargeReductionState> progress, CancellationToken cancellationToken);
 
+        /// <summary>The EDS spectrum of the field of view, over the pixels at the dwell time each.</summary>
+        EdsSpectrum EdsAcquireSpectrum(double dwellTime, int pixelCount);
+
         void AutoFocus();
         void AutoContrastBrightness();
     }

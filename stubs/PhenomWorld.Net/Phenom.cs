@@ -303,6 +303,15 @@ namespace PhenomWorld.Net
             Vacuum = level;
         }
 
+        /// <summary>The sample's composition under the field of view: silicate grains of varying iron in carbon.</summary>
+        public EdsSpectrum EdsAcquireSpectrum(double dwellTime, int pixelCount)
+        {
+            RequireMode(OperationalMode.SEM);
+            var grain = Math.Max(0, Math.Min(1, Sample.Material(StageX, StageY, FieldWidth)));
+            var composition = new Dictionary<string, double> { ["C"] = 1 - grain, ["O"] = grain, ["Si"] = grain / 2, ["Fe"] = grain * grain };
+            return EdsSpectrum.Emit(composition, HighVoltage, dwellTime * pixelCount * 1e4);
+        }
+
         /// <summary>Focuses on the sample's surface under the beam.</summary>
         public void AutoFocus()
         {

@@ -1,7 +1,12 @@
 using System;
+using System.Linq;
 using System.Threading;
+using Maps.Common.Services;
+using Maps.Plugin.Phenom.Manager.Eds;
 using Maps.Plugin.Phenom.Manager.Jobs.Interfaces;
 using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Services.Layers.DataCache;
 
 namespace Maps.Plugin.Phenom.Manager.Jobs
 {
@@ -26,7 +31,13 @@ namespace Maps.Plugin.Phenom.Manager.Jobs
 
         public void Execute(CancellationToken cancellationToken)
         {
-            throw new NotImplementedException();
+            var elements = MapsServices.GetService<ITileLayerDataCache<PhenomAcquisitionParameters>>().GetParameters(tileLayer).EdsElements;
+            var storage = new PhenomEdsDataStorageService(MapsServices.GetService<IConfigurationProvider>());
+            foreach (var tile in tileLayer.Tiles.Cast<ITile>())
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                storage.Reprocess(tile, tileLayer, elements);
+            }
         }
     }
 }
