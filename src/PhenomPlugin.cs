@@ -41,9 +41,10 @@ namespace Maps.Plugin.Phenom
             AutoFunctionsManager = new AutoFunctionsManager();
             LiveImagingSource = new PhenomLiveImagingSource(MicroscopeManager, serviceFactory.GetService<IViewerObjectsService>());
 
-            // The jobs reach the microscope and the tile layers' parameters through the host's registry
+            // The jobs reach the microscope, the tile layers' parameters and the auto-functions through the host's registry
             MapsServices.Register(MicroscopeManager);
             MapsServices.Register<ITileLayerDataCache<PhenomAcquisitionParameters>>(tileLayerDataCache);
+            MapsServices.Register(AutoFunctionsManager);
             microscopeStateViewModel = new MicroscopeStateViewModel(MicroscopeManager, InstrumentsManager, serviceFactory.GetService<IJobDirector>());
 
             MainMenu = new PhenomMainMenuViewModel(MicroscopeManager, InstrumentsManager, Settings, serviceFactory);

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Threading.Tasks;
 using Maps.Common.Types;
 using Maps.Plugin.Phenom.Manager.Interfaces;
+using Maps.Plugin.Phenom.Manager.Jobs;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Services.Layers.DataCache;
 using Rendario.Applications.Perseus.Base.Types;
@@ -31,6 +32,14 @@ namespace Maps.Plugin.Phenom.Manager
         public bool CanServe(ITileLayer tileLayer)
         {
             return tileLayer?.PluginGuid == PluginGuidHolder.Guid;
+        }
+
+        /// <summary>
+        /// The job that acquires the layer's queued tiles, for the host to run.
+        /// </summary>
+        public AcquisitionJob CreateAcquisitionJob(ITileLayer tileLayer)
+        {
+            return new AcquisitionJob(tileLayer, this);
         }
 
         public ITileLayerLimits GetLimits(ITileLayer tileLayer)

@@ -212,7 +212,7 @@ namespace Maps.Plugins.ViewModels.Validation.Base
             }
         }
 
-        protected override void OnPropertyChanged(string propertyName = null)
+        protected override void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             base.OnPropertyChanged(propertyName);
             ApplyRules(propertyName);

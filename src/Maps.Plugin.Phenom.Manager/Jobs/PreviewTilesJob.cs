@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Maps.Common.PerseusBase;
 using Maps.Common.Services;
+using Maps.Plugin.Phenom.Manager.Autofunctions;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Services.Layers.DataCache;
 
@@ -44,7 +45,7 @@ namespace Maps.Plugin.Phenom.Manager.Jobs
             foreach (var tile in Tiles)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                using (var image = AcquireTile(tile, parameters))
+                using (var image = AcquireTile(tile, parameters, tile == Tiles[0]))
                 {
                     tile.SetImage(image, false);
                 }
@@ -64,9 +65,10 @@ namespace Maps.Plugin.Phenom.Manager.Jobs
         }
 
         /// <summary>
-        /// Moves to the tile, focuses as the layer's focus strategy tells and acquires the tile's image.
+        /// Moves to the tile, focuses as the layer's focus strategy tells, runs the auto-functions its modes ask for
+        /// and acquires the tile's image.
         /// </summary>
-        protected Bitmap AcquireTile(ITile tile, PhenomAcquisitionParameters parameters)
+        protected Bitmap AcquireTile(ITile tile, PhenomAcquisitionParameters parameters, bool isFirstTile)
         {
             var phenom = MicroscopeManager.Phenom;
             phenom.MoveTo(tile.Position.X.Meters, tile.Position.Y.Meters);
@@ -74,6 +76,18 @@ namespace Maps.Plugin.Phenom.Manager.Jobs
             if (workingDistance.HasValue)
             {
                 phenom.WD = workingDistance.Value;
+            }
+
+            foreach (var settings in parameters.AutoFunctionsSettings)
+            {
+                if (settings.Mode == AutoFunctionMode.EveryTile ||
+                    settings.Mode == AutoFunctionMode.FirstTile && isFirstTile ||
+                    settings.Mode == AutoFunctionMode.SelectedTiles && parameters.AutoFunctionSelectedTileLists
+                        .Any(list => list.Guid == settings.SelectedTileListGuid && list.Tiles.Contains(tile)))
+                {
+                    MapsServices.GetService<AutoFunctionsManager>().AvailableAutoFunctions
+                        .First(autoFunction => autoFunction.Guid == settings.DefinitionGuid).Run(MicroscopeManager);
+                }
             }
             return phenom.SemAcquireImage();
         }
