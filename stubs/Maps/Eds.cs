@@ -91,8 +91,6 @@ namespace Maps.Plugins.ViewModels.EdsAcquisitionsParameters
 
         public EdsRelativeResolutionChoiceViewModel(IEdsResolutionParameter parameter) => this.parameter = parameter;
 
-        public IReadOnlyList<double> Choices { get; } = new[] { 1, 0.5, 0.25, 0.125 };
-
         public double RelativeResolution
         {
             get => parameter.RelativeResolution;

@@ -7,10 +7,7 @@ using Maps.Plugin.Phenom.Manager;
 using Maps.Plugin.Phenom.Manager.Autofunctions;
 using Maps.Plugin.Phenom.Manager.Eds;
 using Maps.Plugins.DataTypes;
-using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
-using Maps.Plugins.Services.Layers;
-using Maps.Plugins.Services.Layers.DataCache;
 using PhenomWorld.Net;
 using Rendario.Applications.Perseus.Base.Types;
 using Xunit;
@@ -52,7 +49,7 @@ namespace Maps.Plugin.Phenom.Tests
             {
                 var layer = fixture.AddTileLayer(2, 2);
                 layer.TileAcquisitionOrder = TileAcquisitionOrder.Serpentine;
-                var parameters = Parameters(layer);
+                var parameters = PluginFixture.Parameters(layer);
                 var focus = parameters.FocusSettings;
                 focus.CurrentFocusStrategy = FocusStrategy.Interpolated;
                 focus.InterpolationData.StageLocation1 = At(0, 0);
@@ -97,15 +94,12 @@ namespace Maps.Plugin.Phenom.Tests
             using (var fixture = new PluginFixture("yes\n"))
             {
                 var layer = fixture.AddTileLayer(2, 1);
-                var parameters = Parameters(layer);
+                var parameters = PluginFixture.Parameters(layer);
                 // The EDS tab turns EDS off while the licence service refuses, so the parameters are set here
                 parameters.EdsEnabled = true;
                 parameters.EdsElements = new[] { "Si" };
                 parameters.EdsRelativeResolution = 0.5;
-                using (var image = new System.Drawing.Bitmap(4, 4))
-                {
-                    layer.Tiles[1, 0].SetImage(image, true);
-                }
+                PluginFixture.MarkAcquired(layer.Tiles[1, 0]);
 
                 fixture.Host.JobDirector.QueueJob(fixture.Plugin.TileLayerManager.CreateAcquisitionJob(layer));
 
@@ -126,7 +120,5 @@ namespace Maps.Plugin.Phenom.Tests
 
         private static Position At(double x, double y) => new Position(Length.FromMeters(x), Length.FromMeters(y));
 
-        private static PhenomAcquisitionParameters Parameters(ITileLayer layer) =>
-            MapsServices.GetService<ITileLayerDataCache<PhenomAcquisitionParameters>>().GetParameters(layer);
     }
 }

@@ -7,7 +7,6 @@ using Maps.Plugin.Phenom.Manager;
 using Maps.Plugin.Phenom.Manager.Eds;
 using Maps.Plugin.Phenom.Manager.Jobs.Interfaces;
 using Maps.Plugins.Interfaces.Services;
-using Maps.Plugins.Services.Layers.DataCache;
 using Xunit;
 
 namespace Maps.Plugin.Phenom.Tests
@@ -20,7 +19,7 @@ namespace Maps.Plugin.Phenom.Tests
             using (var fixture = new PluginFixture())
             {
                 var layer = fixture.AddTileLayer();
-                var parameters = MapsServices.GetService<ITileLayerDataCache<PhenomAcquisitionParameters>>().GetParameters(layer);
+                var parameters = PluginFixture.Parameters(layer);
                 parameters.EdsEnabled = true;
                 var tab = fixture.Plugin.CreateEdsTab(layer);
 
@@ -50,10 +49,7 @@ namespace Maps.Plugin.Phenom.Tests
             {
                 var layer = fixture.AddTileLayer(1, 1);
                 var tile = layer.Tiles[0, 0];
-                using (var image = new System.Drawing.Bitmap(4, 4))
-                {
-                    tile.SetImage(image, true);
-                }
+                PluginFixture.MarkAcquired(tile);
                 var storage = new PhenomEdsDataStorageService(MapsServices.GetService<IConfigurationProvider>());
                 storage.StoreSpectrum(tile, layer, fixture.Phenom.EdsAcquireSpectrum(1e-3, 1000), new[] { "Si" });
                 var results = Path.Combine(storage.GetEdsProjectDataFolder(tile, layer), PhenomEdsDataStorageService.ResultsFile);

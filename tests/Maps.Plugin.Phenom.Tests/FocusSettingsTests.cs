@@ -60,10 +60,7 @@ namespace Maps.Plugin.Phenom.Tests
                 fixture.Host.LayerLocks.SetLocked(layer.Guid, false);
                 Assert.True(focus.SetFixedWDCommand.CanExecute(null));
 
-                using (var image = new System.Drawing.Bitmap(4, 4))
-                {
-                    layer.Tiles[0, 0].SetImage(image, true);
-                }
+                PluginFixture.MarkAcquired(layer.Tiles[0, 0]);
                 Assert.False(focus.SetFixedWDCommand.CanExecute(null));
             }
         }

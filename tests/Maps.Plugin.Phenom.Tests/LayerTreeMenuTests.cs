@@ -1,10 +1,8 @@
 using System.Linq;
 using System.Threading;
-using Maps.Common.Services;
 using Maps.Plugin.Phenom.Manager;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Services.Layers;
-using Maps.Plugins.Services.Layers.DataCache;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
 using PhenomWorld.Net;
 using Xunit;
@@ -96,10 +94,7 @@ namespace Maps.Plugin.Phenom.Tests
                 fixture.Host.SystemLock.IsLocked = false;
 
                 var layer = (TileLayer)fixture.Host.Selection.CurrentLayer;
-                using (var image = new System.Drawing.Bitmap(4, 4))
-                {
-                    layer.Tiles[0, 0].SetImage(image, true);
-                }
+                PluginFixture.MarkAcquired(layer.Tiles[0, 0]);
                 Assert.True(Enabled());
                 Assert.False(menu.ApplyMicroscopeSettingsToGridCommand.CanExecute(null));
 
@@ -118,7 +113,7 @@ namespace Maps.Plugin.Phenom.Tests
         {
             var layer = fixture.AddTileLayer();
             fixture.Host.Selection.CurrentLayer = layer;
-            return MapsServices.GetService<ITileLayerDataCache<PhenomAcquisitionParameters>>().GetParameters(layer);
+            return PluginFixture.Parameters(layer);
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using System.Threading;
 using Xunit;
 
 namespace Maps.Plugin.Phenom.Tests
@@ -21,7 +20,6 @@ namespace Maps.Plugin.Phenom.Tests
                 Assert.Equal(7e-3, panel.WorkingDistance);
 
                 panel.Brightness = 0.7;
-                Thread.Sleep(100);
                 Assert.Equal(0.5, fixture.Phenom.Brightness);
                 PluginFixture.WaitUntil(() => fixture.Phenom.Brightness == 0.7);
 

@@ -7,6 +7,7 @@ using Maps.Common.PerseusBase;
 using Maps.Common.Services;
 using Maps.Plugin.Phenom;
 using Maps.Plugin.Phenom.Manager;
+using Maps.Plugins.Interfaces;
 using Maps.Plugins.Services.Layers;
 using Maps.Plugins.Services.Layers.DataCache;
 using PhenomWorld.Net;
@@ -61,8 +62,22 @@ namespace Maps.Plugin.Phenom.Tests
         {
             var layer = Project.AddLayer(new TileLayer("Tile set", PluginGuidHolder.Guid, new Position(Length.FromMeters(0), Length.FromMeters(0)),
                 columns, rows, Length.FromMeters(50e-6), 0.1, new ScanResolution(456, 456)));
-            MapsServices.GetService<ITileLayerDataCache<PhenomAcquisitionParameters>>().GetParameters(layer).Resolution = new ScanResolution(456, 456);
+            Parameters(layer).Resolution = new ScanResolution(456, 456);
             return layer;
+        }
+
+        public static PhenomAcquisitionParameters Parameters(ITileLayer layer) =>
+            MapsServices.GetService<ITileLayerDataCache<PhenomAcquisitionParameters>>().GetParameters(layer);
+
+        /// <summary>
+        /// The tile as the host shows it once acquired, without the plug-in.
+        /// </summary>
+        public static void MarkAcquired(ITile tile)
+        {
+            using (var image = new System.Drawing.Bitmap(4, 4))
+            {
+                tile.SetImage(image, true);
+            }
         }
 
         /// <summary>

@@ -1,9 +1,7 @@
 using System.Linq;
-using Maps.Common.Services;
 using Maps.Plugin.Phenom.Manager;
 using Maps.Plugin.Phenom.ViewModels;
 using Maps.Plugins.DataTypes;
-using Maps.Plugins.Services.Layers.DataCache;
 using PhenomWorld.Net;
 using Rendario.Applications.Perseus.Base.Types;
 using Xunit;
@@ -18,7 +16,7 @@ namespace Maps.Plugin.Phenom.Tests
             using (var fixture = new PluginFixture())
             {
                 var layer = fixture.AddTileLayer();
-                var parameters = Parameters(layer);
+                var parameters = PluginFixture.Parameters(layer);
                 parameters.FrameCount = 7;
                 var panel = fixture.Plugin.CreateTileSetPanel(layer);
 
@@ -66,7 +64,7 @@ namespace Maps.Plugin.Phenom.Tests
             using (var fixture = new PluginFixture())
             {
                 var layer = fixture.AddTileLayer();
-                var parameters = Parameters(layer);
+                var parameters = PluginFixture.Parameters(layer);
                 parameters.Vacuum = Vacuum.Low;
                 var panel = fixture.Plugin.CreateTileSetPanel(layer);
                 Assert.True(panel.CanEditVacuum);
@@ -96,7 +94,7 @@ namespace Maps.Plugin.Phenom.Tests
                 Assert.False(panel.DisplayHfwLimitWarning);
 
                 layer.TileHfw = Length.FromMeters(1.5e-3);
-                Assert.Equal(1.5e-3, Parameters(layer).Hfw);
+                Assert.Equal(1.5e-3, PluginFixture.Parameters(layer).Hfw);
                 Assert.True(panel.DisplayHfwLimitWarning);
 
                 layer.TileHfw = Length.FromMeters(3e-3);
@@ -104,8 +102,5 @@ namespace Maps.Plugin.Phenom.Tests
                 Assert.False(panel.DisplayHfwLimitWarning);
             }
         }
-
-        private static PhenomAcquisitionParameters Parameters(Maps.Plugins.Interfaces.ITileLayer layer) =>
-            MapsServices.GetService<ITileLayerDataCache<PhenomAcquisitionParameters>>().GetParameters(layer);
     }
 }

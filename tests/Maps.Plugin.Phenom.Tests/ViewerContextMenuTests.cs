@@ -39,10 +39,7 @@ namespace Maps.Plugin.Phenom.Tests
                 Assert.False(menu.PreviewsVisible);
                 fixture.Host.Selection.CurrentLayer = layer;
                 Assert.True(menu.PreviewsVisible);
-                using (var image = new System.Drawing.Bitmap(4, 4))
-                {
-                    layer.Tiles[2, 2].SetImage(image, true);
-                }
+                PluginFixture.MarkAcquired(layer.Tiles[2, 2]);
                 var acquired = layer.Tiles[2, 2].ImagePath;
 
                 menu.PreviewCornersCommand.Execute(null);
