@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using Maps.Common.PerseusBase;
 using Maps.Common.Services;
-using Maps.Plugin.Phenom.Manager;
 using Maps.Plugin.Phenom.Manager.Eds;
 using Maps.Plugin.Phenom.Manager.Jobs.Interfaces;
 using Maps.Plugins.Interfaces.Services;

@@ -2,15 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Maps;
 using Maps.Common.PerseusBase;
 using Maps.Common.Services;
-using Maps.Plugin.Phenom;
 using Maps.Plugin.Phenom.Manager;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Services.Layers;
 using Maps.Plugins.Services.Layers.DataCache;
-using PhenomWorld.Net;
 using Rendario.Applications.Perseus.Base.Types;
 using Xunit;
 

@@ -1,7 +1,6 @@
 using Maps.Plugin.Phenom.Manager;
 using Maps.Plugins.Services.Layers;
 using Maps.Plugins.ViewModels;
-using PhenomWorld.Net;
 using Xunit;
 
 namespace Maps.Plugin.Phenom.Tests
