@@ -40,7 +40,6 @@ namespace Maps.Plugins.Interfaces
     public interface ILayer : INotifyPropertyChanged
     {
         Guid Guid { get; }
-        string Name { get; }
         LayerPermission Permissions { get; }
     }
 

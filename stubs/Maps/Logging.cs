@@ -6,7 +6,7 @@ namespace Maps.LoggingService
 {
     public static class LogManager
     {
-        public static TextWriter Writer { get; set; } = Console.Error;
+        public static TextWriter Writer { get; } = Console.Error;
 
         public static void Write(string level, object source, string message, Exception exception = null) =>
             Writer.WriteLine($"{level} [{source}] {message}{(exception == null ? "" : ": " + exception.Message)}");
