@@ -88,6 +88,11 @@ namespace Maps.Plugin.Phenom.Manager
 
         private void SetAndSave<T>(T value, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
         {
+            // PhenomInstrument.Equals ignores the user: a new user is stored by way of no instrument
+            if (value is PhenomInstrument instrument && instrument.User != Get<PhenomInstrument>(propertyName)?.User)
+            {
+                Set(default(T), propertyName);
+            }
             if (Set(value, propertyName))
             {
                 Save();

@@ -60,5 +60,40 @@ namespace Maps.Plugin.Phenom.Tests
                 Assert.Equal(fixture.Instrument, dialog.SelectedPhenom);
             }
         }
+
+        [Fact]
+        public void StartWithMicroscopeAppliedAfterStartOfflineKeepsTheChosenInstrument()
+        {
+            using (var fixture = new PluginFixture(connect: false))
+            {
+                Assert.True(fixture.Plugin.InstrumentsManager.ConnectToPhenom(Open, null, null, false, true));
+                var page = fixture.Plugin.SettingsPage;
+                page.StartOffline = true;
+                page.Apply();
+
+                page.StartOffline = false;
+                page.StartWithMicroscope = true;
+                page.SelectedInstrument = page.KnownPhenomInstruments[0];
+                page.Apply();
+                Assert.Equal(Open, fixture.Plugin.Settings.DefaultPhenomInstrument);
+                Assert.True(page.StartWithMicroscope);
+                Assert.Equal("MVE0202", fixture.Restart().MicroscopeManager.Phenom.InstrumentID);
+            }
+        }
+
+        [Fact]
+        public void AReconnectionAsAnotherUserBecomesTheDefaultAndLastInstrument()
+        {
+            using (var fixture = new PluginFixture(connect: false))
+            {
+                var manager = fixture.Plugin.InstrumentsManager;
+                Assert.True(manager.ConnectToPhenom(Open, "alice", null, true, true));
+                Assert.True(manager.ConnectToPhenom(Open, "bob", null, true, true));
+
+                var settings = fixture.Restart().Settings;
+                Assert.Equal(new[] { "bob", "bob", "bob" },
+                    new[] { settings.DefaultPhenomInstrument, settings.LastPhenomInstrument, settings.KnownPhenomInstruments.Single() }.Select(known => known.User));
+            }
+        }
     }
 }

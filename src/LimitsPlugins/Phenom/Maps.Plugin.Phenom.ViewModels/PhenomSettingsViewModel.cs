@@ -145,10 +145,10 @@ namespace Maps.Plugin.Phenom.ViewModels
 
         public ApplySettingsResult Apply()
         {
-            phenomSettings.StartOffline = StartOffline;
             phenomSettings.DefaultPhenomInstrument = StartWithMicroscope
                 ? SelectedInstrument
                 : null;
+            phenomSettings.StartOffline = StartOffline;
             IsDirty = false;
             return ApplySettingsResult.Success;
         }
