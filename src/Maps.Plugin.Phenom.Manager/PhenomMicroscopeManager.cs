@@ -169,6 +169,9 @@ namespace Maps.Plugin.Phenom.Manager
             acquisitionParameters.Hfw = phenom.FieldWidth;
         }
 
+        /// <summary>
+        /// Applies the parameters phase by phase; the jobs give no tracker.
+        /// </summary>
         public void ApplyAcquisitionParameters(ITileLayer tileLayer, IPhenomAcquisitionParameters acquisitionParameters,
             IApplyParametersTracker tracker, CancellationToken cancellationToken)
         {
@@ -176,30 +179,35 @@ namespace Maps.Plugin.Phenom.Manager
             {
                 if (acquisitionParameters.Detector.RequiresSed())
                 {
-                    tracker.UpdatePhase(ApplyPhase.EnableSed);
+                    tracker?.UpdatePhase(ApplyPhase.EnableSed);
                     phenom.EnableSedAsync(seconds => (tracker as ISedStateTracker)?.UpdateTimeRemainingToEnableSed(seconds), cancellationToken)
                         .GetAwaiter().GetResult();
                 }
 
                 if ((VacuumLevel)acquisitionParameters.Vacuum != phenom.Vacuum)
                 {
-                    tracker.UpdatePhase(ApplyPhase.SetVacuum);
+                    tracker?.UpdatePhase(ApplyPhase.SetVacuum);
+                    if (phenom.Detector == DetectorType.Sed)
+                    {
+                        // The SED works in high vacuum alone: the tile set's detector takes its place first
+                        phenom.Detector = (DetectorType)acquisitionParameters.Detector;
+                    }
                     phenom.SetVacuumAsync((VacuumLevel)acquisitionParameters.Vacuum,
                         state => (tracker as IVacuumStateTracker)?.UpdateVacuumState(acquisitionParameters.Vacuum, state),
                         cancellationToken).GetAwaiter().GetResult();
                 }
 
-                tracker.UpdatePhase(ApplyPhase.SetAcquisitionParameters);
+                tracker?.UpdatePhase(ApplyPhase.SetAcquisitionParameters);
                 SetAcquisitionParameters(acquisitionParameters);
 
-                tracker.UpdatePhase(ApplyPhase.SetScanrate);
+                tracker?.UpdatePhase(ApplyPhase.SetScanrate);
                 SetScanrate(acquisitionParameters);
 
-                tracker.UpdatePhase(ApplyPhase.SetWd);
+                tracker?.UpdatePhase(ApplyPhase.SetWd);
                 var workingDistance = acquisitionParameters.FocusSettings.GetWorkingDistance(tileLayer.Tiles[0, 0].Position);
                 if (workingDistance.HasValue)
                 {
-                    tracker.UpdateDescription($"Setting WD to {workingDistance * 1e3:0.000} mm...");
+                    tracker?.UpdateDescription($"Setting WD to {workingDistance * 1e3:0.000} mm...");
                     phenom.WD = workingDistance.Value;
                 }
             }

@@ -118,6 +118,26 @@ namespace Maps.Plugin.Phenom.Tests
             }
         }
 
+        [Fact]
+        public void TileSetsAreAcquiredWithTheirSedAndVacuum()
+        {
+            using (var fixture = new PluginFixture())
+            {
+                fixture.Phenom.SetVacuumAsync(VacuumLevel.Low, null, default).Wait();
+                var sed = fixture.AddTileLayer(1, 1);
+                PluginFixture.Parameters(sed).Detector = DetectorMode.SE;
+                fixture.Host.JobDirector.QueueJob(fixture.Plugin.TileLayerManager.CreateAcquisitionJob(sed));
+                Assert.True(sed.AllTilesAreAcquired);
+                Assert.Equal((DetectorType.Sed, VacuumLevel.High), (fixture.Phenom.Detector, fixture.Phenom.Vacuum));
+
+                var medium = fixture.AddTileLayer(1, 1);
+                PluginFixture.Parameters(medium).Vacuum = Vacuum.Medium;
+                fixture.Host.JobDirector.QueueJob(fixture.Plugin.TileLayerManager.CreateAcquisitionJob(medium));
+                Assert.True(medium.AllTilesAreAcquired);
+                Assert.Equal((DetectorType.BsdFull, VacuumLevel.Medium), (fixture.Phenom.Detector, fixture.Phenom.Vacuum));
+            }
+        }
+
         private static Position At(double x, double y) => new Position(Length.FromMeters(x), Length.FromMeters(y));
 
     }

@@ -36,6 +36,15 @@ namespace Maps.Plugin.Phenom.Tests
                 Assert.False(progress.CancelButton.IsEnabled);
                 Assert.Equal(new object[] { DetectorType.Sed, VacuumLevel.High, 10000.0, 4, 6e-3 },
                     new object[] { fixture.Phenom.Detector, fixture.Phenom.Vacuum, fixture.Phenom.HighVoltage, fixture.Phenom.FrameCount, fixture.Phenom.WD });
+
+                // From the SED in high vacuum to another detector in a lower vacuum
+                parameters.Detector = DetectorMode.TopoB;
+                parameters.Vacuum = Vacuum.Low;
+                fixture.Output.GetStringBuilder().Clear();
+                Apply(fixture, "Setting Low vacuum");
+                WaitUntilClosed(fixture);
+                Assert.DoesNotContain("[Error]", fixture.Output.ToString());
+                Assert.Equal((DetectorType.TopoB, VacuumLevel.Low), (fixture.Phenom.Detector, fixture.Phenom.Vacuum));
             }
         }
 

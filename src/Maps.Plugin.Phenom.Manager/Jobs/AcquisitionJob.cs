@@ -28,7 +28,7 @@ namespace Maps.Plugin.Phenom.Manager.Jobs
 
         public override void Execute(CancellationToken cancellationToken)
         {
-            var parameters = SetUpMicroscope();
+            var parameters = SetUpMicroscope(cancellationToken);
             var tiles = InAcquisitionOrder();
             var tileTime = tileLayerManager.EstimateSingleTileAcquisitionTimeAsync(TileLayer).Result ?? TimeSpan.Zero;
             var timeEstimation = MapsServices.GetService<IJobControlTimeEstimationContainerService>();

@@ -41,7 +41,7 @@ namespace Maps.Plugin.Phenom.Manager.Jobs
 
         public virtual void Execute(CancellationToken cancellationToken)
         {
-            var parameters = SetUpMicroscope();
+            var parameters = SetUpMicroscope(cancellationToken);
             foreach (var tile in Tiles)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -53,13 +53,12 @@ namespace Maps.Plugin.Phenom.Manager.Jobs
         }
 
         /// <summary>
-        /// Sets the microscope to the layer's parameters, at the layer's tile HFW.
+        /// Sets the microscope to all of the layer's parameters, the SED and the vacuum included, at the layer's tile HFW.
         /// </summary>
-        protected PhenomAcquisitionParameters SetUpMicroscope()
+        protected PhenomAcquisitionParameters SetUpMicroscope(CancellationToken cancellationToken)
         {
             var parameters = MapsServices.GetService<ITileLayerDataCache<PhenomAcquisitionParameters>>().GetParameters(TileLayer);
-            MicroscopeManager.SetAcquisitionParameters(parameters);
-            MicroscopeManager.SetScanrate(parameters);
+            MicroscopeManager.ApplyAcquisitionParameters(TileLayer, parameters, null, cancellationToken);
             MicroscopeManager.Phenom.FieldWidth = TileLayer.TileHfw.Meters;
             return parameters;
         }
