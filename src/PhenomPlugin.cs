@@ -93,6 +93,8 @@ namespace Maps.Plugin.Phenom
 
         public Aldalix.ViewModels.TileSetEditViewModel CreateTileSetPanel(ITileLayer tileLayer)
         {
+            // The panel edits the layer's tile HFW, the tile set's field width, and warns from the parameters' Hfw
+            tileLayerDataCache.GetParameters(tileLayer).Hfw = tileLayer.TileHfw.Meters;
             return new Aldalix.ViewModels.TileSetEditViewModel(MicroscopeManager, TileLayerManager, serviceFactory, tileLayer, tileLayerDataCache);
         }
 

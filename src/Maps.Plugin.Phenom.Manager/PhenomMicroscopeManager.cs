@@ -145,11 +145,13 @@ namespace Maps.Plugin.Phenom.Manager
         }
 
         /// <summary>
-        /// Gives the tile layer's parameters the microscope's current values.
+        /// Gives the tile layer's parameters the microscope's current values; the field width stays the layer's tile HFW.
         /// </summary>
         public void ApplyMicroscopeSettings(ITileLayer tileLayer)
         {
-            ApplyMicroscopeSettings(tileLayerDataCache.GetParameters(tileLayer));
+            var acquisitionParameters = tileLayerDataCache.GetParameters(tileLayer);
+            ApplyMicroscopeSettings(acquisitionParameters);
+            acquisitionParameters.Hfw = tileLayer.TileHfw.Meters;
         }
 
         /// <summary>
@@ -170,7 +172,7 @@ namespace Maps.Plugin.Phenom.Manager
         }
 
         /// <summary>
-        /// Applies the parameters phase by phase; the jobs give no tracker.
+        /// Applies the parameters phase by phase, at the layer's tile HFW; the jobs give no tracker.
         /// </summary>
         public void ApplyAcquisitionParameters(ITileLayer tileLayer, IPhenomAcquisitionParameters acquisitionParameters,
             IApplyParametersTracker tracker, CancellationToken cancellationToken)
@@ -198,6 +200,7 @@ namespace Maps.Plugin.Phenom.Manager
                 }
 
                 tracker?.UpdatePhase(ApplyPhase.SetAcquisitionParameters);
+                acquisitionParameters.Hfw = tileLayer.TileHfw.Meters;
                 SetAcquisitionParameters(acquisitionParameters);
 
                 tracker?.UpdatePhase(ApplyPhase.SetScanrate);

@@ -5,6 +5,7 @@ using Maps.Plugins.DataTypes;
 using Maps.Plugins.Services.Layers;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
 using PhenomWorld.Net;
+using Rendario.Applications.Perseus.Base.Types;
 using Xunit;
 
 namespace Maps.Plugin.Phenom.Tests
@@ -70,7 +71,7 @@ namespace Maps.Plugin.Phenom.Tests
         }
 
         [Fact]
-        public void ApplyingTheMicroscopeToTheTileSetGivesItTheInstrumentsValues()
+        public void ApplyingTheMicroscopeToTheTileSetGivesItTheInstrumentsValuesButTheFieldWidth()
         {
             using (var fixture = new PluginFixture())
             {
@@ -81,8 +82,26 @@ namespace Maps.Plugin.Phenom.Tests
                 fixture.Plugin.LayerTreeTileLayerContextMenu.ApplyMicroscopeSettingsToGridCommand.Execute(null);
 
                 Assert.Equal(5000, parameters.HighVoltage);
-                Assert.Equal(20e-6, parameters.Hfw);
+                Assert.Equal(50e-6, parameters.Hfw);
                 Assert.Equal(960, parameters.Resolution.Width);
+            }
+        }
+
+        [Fact]
+        public void ATileSetIsAppliedAndWarnedAtItsLayersTileHfw()
+        {
+            using (var fixture = new PluginFixture())
+            {
+                SelectTileLayer(fixture);
+                var layer = (TileLayer)fixture.Host.Selection.CurrentLayer;
+                layer.TileHfw = Length.FromMeters(55e-6);
+                fixture.Plugin.LayerTreeTileLayerContextMenu.ApplyGridSettingsToMicroscopeCommand.Execute(null);
+                WaitUntilClosed(fixture);
+                Assert.Equal(55e-6, fixture.Phenom.FieldWidth);
+
+                var large = fixture.AddTileLayer();
+                large.TileHfw = Length.FromMeters(1.5e-3);
+                Assert.True(fixture.Plugin.CreateTileSetPanel(large).DisplayHfwLimitWarning);
             }
         }
 

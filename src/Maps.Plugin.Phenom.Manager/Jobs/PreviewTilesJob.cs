@@ -59,7 +59,6 @@ namespace Maps.Plugin.Phenom.Manager.Jobs
         {
             var parameters = MapsServices.GetService<ITileLayerDataCache<PhenomAcquisitionParameters>>().GetParameters(TileLayer);
             MicroscopeManager.ApplyAcquisitionParameters(TileLayer, parameters, null, cancellationToken);
-            MicroscopeManager.Phenom.FieldWidth = TileLayer.TileHfw.Meters;
             return parameters;
         }
 
