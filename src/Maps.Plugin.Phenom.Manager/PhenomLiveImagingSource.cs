@@ -33,6 +33,10 @@ namespace Maps.Plugin.Phenom.Manager
 
         public void Stop()
         {
+            if (streamingPhenom == null)
+            {
+                return;
+            }
             streamingPhenom.StopLiveImaging();
             streamingPhenom.LiveImageAcquired -= Phenom_LiveImageAcquired;
             streamingPhenom = null;

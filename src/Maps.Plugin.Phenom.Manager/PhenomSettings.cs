@@ -39,7 +39,7 @@ namespace Maps.Plugin.Phenom.Manager
                     case nameof(LastPhenomInstrument):
                         Set(instrument, nameof(LastPhenomInstrument));
                         break;
-                    case nameof(KnownPhenomInstruments):
+                    case nameof(KnownPhenomInstruments) when instrument != null:
                         knownPhenomInstruments.Add(instrument);
                         break;
                 }

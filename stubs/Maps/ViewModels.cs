@@ -270,6 +270,7 @@ namespace Maps.Plugins.ViewModels.Messaging
     public interface IEventAggregator
     {
         void Subscribe(object subscriber);
+        void Unsubscribe(object subscriber);
         void PublishOnCurrentThread<T>(T message);
     }
 
@@ -279,6 +280,8 @@ namespace Maps.Plugins.ViewModels.Messaging
         private readonly List<WeakReference> subscribers = new List<WeakReference>();
 
         public void Subscribe(object subscriber) => subscribers.Add(new WeakReference(subscriber));
+
+        public void Unsubscribe(object subscriber) => subscribers.RemoveAll(known => known.Target == subscriber);
 
         public void PublishOnCurrentThread<T>(T message)
         {

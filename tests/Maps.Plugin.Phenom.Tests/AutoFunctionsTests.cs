@@ -1,6 +1,9 @@
 using System.Linq;
+using Maps.Common.Services;
 using Maps.Plugin.Phenom.Manager.Autofunctions;
+using Maps.Plugin.Phenom.ViewModels;
 using Maps.Plugins.Services;
+using Maps.Plugins.ViewModels.Messaging;
 using Xunit;
 
 namespace Maps.Plugin.Phenom.Tests
@@ -60,6 +63,26 @@ namespace Maps.Plugin.Phenom.Tests
                 Assert.Equal(new[] { "None", "First tile", "Every tile", "Custom List 1", "Edges", "Custom List 2", "Custom tile list..." },
                     autoFocus.AvailableModeItems.Select(item => item.DisplayName));
                 Assert.Equal("Edges", autoFocus.SelectedModeItem.DisplayName);
+            }
+        }
+
+        [Fact]
+        public void AClosedPanelNoLongerFollowsItsLayerTheLocksOrTileSelections()
+        {
+            using (var fixture = new PluginFixture())
+            {
+                var layer = fixture.AddTileLayer(1, 1);
+                var panel = fixture.Plugin.CreateAutoFunctionsPanel(layer);
+                panel.Dispose();
+                var changes = 0;
+                panel.PropertyChanged += (sender, e) => changes++;
+
+                fixture.Host.LayerLocks.SetLocked(layer.Guid, true);
+                PluginFixture.MarkAcquired(layer.Tiles[0, 0]);
+                var workflow = fixture.Host.Workflows.StartTileSelectionWorkflow();
+                MapsServices.GetService<IEventAggregator>().PublishOnCurrentThread(new HandleTilesSelectionEvent(null, TilesSelectionRequest.FinishTileSelection));
+                Assert.Equal(0, changes);
+                Assert.Same(workflow, fixture.Host.Workflows.CurrentWorkflow);
             }
         }
     }

@@ -34,5 +34,19 @@ namespace Maps.Plugin.Phenom.Tests
                 Assert.Equal(fixture.Phenom.Brightness, panel.Brightness);
             }
         }
+
+        [Fact]
+        public void BrightnessAndContrastChangedTogetherBothReachTheInstrument()
+        {
+            using (var fixture = new PluginFixture())
+            {
+                var panel = fixture.Plugin.MicroscopeControl;
+                panel.Brightness = 0.7;
+                panel.Contrast = 60;
+
+                PluginFixture.WaitUntil(() => fixture.Phenom.Contrast == 60);
+                PluginFixture.WaitUntil(() => fixture.Phenom.Brightness == 0.7);
+            }
+        }
     }
 }

@@ -48,6 +48,7 @@ namespace Maps.Plugin.Phenom.Tests
                 dialog.ContinueOfflineCommand.Execute(null);
                 Assert.False(fixture.Plugin.MicroscopeManager.IsConnected);
                 Assert.Empty(fixture.Host.Dialogs.OpenDialogs);
+                Assert.Equal(("Not connected", "Instrument is not connected."), (dialog.Caption, dialog.Message));
             }
         }
 

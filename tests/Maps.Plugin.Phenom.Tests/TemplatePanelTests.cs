@@ -1,6 +1,7 @@
 using Maps.Plugin.Phenom.Manager;
 using Maps.Plugins.Services.Layers;
 using Maps.Plugins.ViewModels;
+using Rendario.Applications.Perseus.Base.Types;
 using Xunit;
 
 namespace Maps.Plugin.Phenom.Tests
@@ -48,6 +49,22 @@ namespace Maps.Plugin.Phenom.Tests
                 Assert.True(parameters.UseVacuum);
                 Assert.Equal(Vacuum.High, parameters.Vacuum);
                 Assert.False(panel.CanEditVacuum);
+            }
+        }
+
+        [Fact]
+        public void ATemplateWithoutPhenomParametersTakesEditsWithoutThem()
+        {
+            using (var fixture = new PluginFixture())
+            {
+                var panel = fixture.Plugin.CreateTemplatePanel(new TileSetTemplate(fixture.AddTileLayer(), null, false));
+
+                panel.Resolution = new ScanResolution(1024, 768);
+                panel.HighVoltage = 10000;
+                panel.AveragingItem = panel.Presets.AveragingPresets[0];
+                panel.Brightness = 0.3;
+                Assert.Equal(new ScanResolution(1024, 768), panel.Resolution);
+                Assert.Equal(0.3, panel.Brightness);
             }
         }
     }

@@ -54,6 +54,7 @@ namespace Maps.Plugin.Phenom.Tests
 
                 toolbar.ToggleLiveImagingCommand.Execute(null);
                 Assert.False(fixture.Plugin.LiveImagingSource.IsRunning);
+                fixture.Plugin.LiveImagingSource.Stop();
             }
         }
 

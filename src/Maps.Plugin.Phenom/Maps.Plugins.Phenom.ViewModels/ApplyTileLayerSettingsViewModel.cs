@@ -52,7 +52,7 @@ namespace Maps.Plugin.Phenom.ViewModels
                 {
                     var cancellationToken = progressViewModel.CancellationToken;
                     progressViewModel.IsCancelVisible = true;
-                    progressViewModel.CancelCommand.CanExecute(false);
+                    progressViewModel.CancelButton.IsEnabled = false;
                     progressViewModel.ShowDialog();
                     microscopeManager.ApplyAcquisitionParameters(
                         tileLayer,
@@ -123,7 +123,7 @@ namespace Maps.Plugin.Phenom.ViewModels
             }
             var remainingTimeString = FormatTimeString(timeRemainingSeconds);
             description += $"({remainingTimeString})";
-            double percentage = 100 - timeRemainingSeconds / startRemainingTime.Value * 100;
+            double percentage = startRemainingTime.Value > 0 ? 100 - timeRemainingSeconds / startRemainingTime.Value * 100 : 100;
             progressViewModel.Content.Progress = percentage;
             progressViewModel.Content.Description = description;
         }

@@ -119,7 +119,7 @@ namespace Maps.Plugin.Phenom.ViewModels
 						var res = value;
 
 						CurrentTileLayer?.SetScanResolution(res.Width, res.Height);
-						if (AcquisitionParameters?.Resolution != value)
+						if (AcquisitionParameters != null && AcquisitionParameters.Resolution != value)
 						{
 							// Avoid feedback loop. Could otherwise happen due to how data is sent to the microscope.
 							AcquisitionParameters.Resolution = value;
@@ -137,7 +137,7 @@ namespace Maps.Plugin.Phenom.ViewModels
 			get => AcquisitionParameters?.Hdr ?? false;
 			set
 			{
-				if (AcquisitionParameters?.Hdr != value)
+				if (AcquisitionParameters != null && AcquisitionParameters.Hdr != value)
 				{
 					AcquisitionParameters.Hdr = value;
 					CurrentTileLayer.PixelFormat = value
@@ -160,7 +160,7 @@ namespace Maps.Plugin.Phenom.ViewModels
 					OnPropertyChanged(nameof(DetectorModeItem));
 					if (ValidateDetectorMode(value))
 					{
-						if (AcquisitionParameters?.Detector != value.Value)
+						if (AcquisitionParameters != null && AcquisitionParameters.Detector != value.Value)
 						{
 							// Avoid feedback loop. Could otherwise happen due to how data is sent to the microscope.
 							AcquisitionParameters.Detector = detectorModeItem.Value;
@@ -181,7 +181,7 @@ namespace Maps.Plugin.Phenom.ViewModels
 					OnPropertyChanged(nameof(AveragingItem));
 					if (ValidateAveraging(value))
 					{
-						if (AcquisitionParameters?.FrameCount != value.Value)
+						if (AcquisitionParameters != null && AcquisitionParameters.FrameCount != value.Value)
 						{
 							// Avoid feedback loop. Could otherwise happen due to how data is sent to the microscope.
 							AcquisitionParameters.FrameCount = averagingItem.Value;
@@ -203,7 +203,7 @@ namespace Maps.Plugin.Phenom.ViewModels
 					OnPropertyChanged(nameof(HighVoltage));
 					if (ValidateHighVoltage(value))
 					{
-						if (AcquisitionParameters?.HighVoltage != value)
+						if (AcquisitionParameters != null && AcquisitionParameters.HighVoltage != value)
 						{
 							// Avoid feedback loop. Could otherwise happen due to how data is sent to the microscope.
 							AcquisitionParameters.HighVoltage = value;
@@ -224,7 +224,7 @@ namespace Maps.Plugin.Phenom.ViewModels
 					OnPropertyChanged(nameof(BeamSpotSizeItem));
 					if (ValidateBeamSpotSize(value))
 					{
-						if (AcquisitionParameters?.SpotSize != value.Value)
+						if (AcquisitionParameters != null && AcquisitionParameters.SpotSize != value.Value)
 						{
 							// Avoid feedback loop. Could otherwise happen due to how data is sent to the microscope.
 							AcquisitionParameters.SpotSize = beamSpotSizeItem.Value;
@@ -243,7 +243,7 @@ namespace Maps.Plugin.Phenom.ViewModels
 				{
 					brightness = value;
 					OnPropertyChanged(nameof(Brightness));
-					if (ValidateBrightness(value))
+					if (ValidateBrightness(value) && AcquisitionParameters != null)
 					{
 						AcquisitionParameters.Brightness = value;
 					}
@@ -260,7 +260,7 @@ namespace Maps.Plugin.Phenom.ViewModels
 				{
 					contrast = value;
 					OnPropertyChanged(nameof(Contrast));
-					if (ValidateContrast(value))
+					if (ValidateContrast(value) && AcquisitionParameters != null)
 					{
 						AcquisitionParameters.Contrast = value;
 					}
@@ -277,7 +277,7 @@ namespace Maps.Plugin.Phenom.ViewModels
 				{
 					vacuumItem = value;
 					OnPropertyChanged(nameof(VacuumItem));
-					if (ValidateVacuum(value))
+					if (ValidateVacuum(value) && AcquisitionParameters != null)
 					{
 						AcquisitionParameters.Vacuum = vacuumItem.Value;
 					}

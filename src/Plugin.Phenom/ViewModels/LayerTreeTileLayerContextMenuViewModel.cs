@@ -86,15 +86,16 @@ namespace Maps.Plugin.Phenom.ViewModels
 
         private void ApplyGridSettingsToMicroscopeOnThread()
         {
+            var tileLayer = CurrentTileLayer;
             ThreadPool.QueueUserWorkItem((o) =>
             {
-                ApplyGridSettingsToMicroscope();
+                ApplyGridSettingsToMicroscope(tileLayer);
             });
         }
 
-        private void ApplyGridSettingsToMicroscope()
+        private void ApplyGridSettingsToMicroscope(ITileLayer tileLayer)
         {
-            ApplyTileLayerSettingsViewModel.ApplySettingsToMicroscope(CurrentTileLayer, tileLayerDataCache.GetParameters(CurrentTileLayer), microscopeManager, serviceFactory);
+            ApplyTileLayerSettingsViewModel.ApplySettingsToMicroscope(tileLayer, tileLayerDataCache.GetParameters(tileLayer), microscopeManager, serviceFactory);
         }
 
         private void ApplyMicroscopeSettingsToGrid()

@@ -123,9 +123,9 @@ namespace Maps.Plugin.Phenom.ViewModels
         #region MethodPrivate
         private void Debounce(bool setWD = false, bool setBrightness = false, bool setContrast = false)
         {
-            setWDDebounced = setWD;
-            setContrastDebounced = setContrast;
-            setBrightessDebounced = setBrightness;
+            setWDDebounced |= setWD;
+            setContrastDebounced |= setContrast;
+            setBrightessDebounced |= setBrightness;
 
             if (debounceTimer == null)
             {
@@ -139,20 +139,19 @@ namespace Maps.Plugin.Phenom.ViewModels
         {
             if (setWDDebounced)
             {
+                setWDDebounced = false;
                 microscopeManager.SetWorkingDistance(workingDistance);
             }
             if (setBrightessDebounced)
             {
+                setBrightessDebounced = false;
                 microscopeManager.SetBrightess(brightness);
             }
             if (setContrastDebounced)
             {
+                setContrastDebounced = false;
                 microscopeManager.SetContrast(contrast);
             }
-
-            setWDDebounced = false;
-            setBrightessDebounced = false;
-            setContrastDebounced = false;
         }
 
         private async void RunAutoFocus()

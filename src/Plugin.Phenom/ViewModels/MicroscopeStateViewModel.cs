@@ -105,16 +105,19 @@ namespace Maps.Plugin.Phenom.ViewModels
 
         private void ShowWorkingDialog(OperationalMode mode)
         {
-            if (workingDialog == null)
+            dispatcherService.BeginInvoke(() =>
             {
-                workingDialog = dialogService.CreateProgressDialog("Operational mode changing", CreateDialogCaption(mode));
-                workingDialog.IsCancelVisible = false;
-                workingDialog.Content.Progress = 0;
-                workingDialog.ShowDialog();
-                return;
-            }
+                if (workingDialog == null)
+                {
+                    workingDialog = dialogService.CreateProgressDialog("Operational mode changing", CreateDialogCaption(mode));
+                    workingDialog.IsCancelVisible = false;
+                    workingDialog.Content.Progress = 0;
+                    workingDialog.ShowDialog();
+                    return;
+                }
 
-            workingDialog.Content.Caption = CreateDialogCaption(mode);
+                workingDialog.Content.Caption = CreateDialogCaption(mode);
+            });
         }
 
         private string CreateDialogCaption(OperationalMode mode)

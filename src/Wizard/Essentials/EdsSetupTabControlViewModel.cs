@@ -157,6 +157,11 @@ namespace Maps.Plugin.Phenom.ViewModels.Tileset_and_templates
             if (disposing)
             {
                 ElementSettingsParameterViewModel.Dispose();
+                acquisitionJobDirector.CurrentJobChanged -= JobDirector_CurrentJobChanged;
+                acquisitionJobDirector.StateChanged -= JobDirector_StateChanged;
+                processingJobDirector.StateChanged -= ProcessingJobDirector_StateChanged;
+                processingJobDirector.CurrentJobChanged -= ProcessingJobDirector_CurrentJobChanged;
+                selectedTileLayer.PropertyChanged -= SelectedTileLayer_PropertyChanged;
             }
 
             base.OnDispose(disposing);

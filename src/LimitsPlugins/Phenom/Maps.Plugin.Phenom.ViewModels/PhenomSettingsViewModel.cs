@@ -131,6 +131,7 @@ namespace Maps.Plugin.Phenom.ViewModels
         {
             SelectedInstrument = phenomSettings.DefaultPhenomInstrument ?? phenomSettings.LastPhenomInstrument ?? phenomSettings.KnownPhenomInstruments.FirstOrDefault() ??
                                  new PhenomInstrument(null, "", null, null);
+            IsDirty = false;
         }
 
         protected override void OnDispose(bool disposing)

@@ -196,6 +196,12 @@ namespace Maps.Plugin.Phenom.ViewModels
             if (disposing)
             {
                 DisposeViewModels();
+                eventAggregator.Unsubscribe(this);
+                layerLockService.LockChanged -= LayerLockService_LockChanged;
+                if (TileLayer != null)
+                {
+                    TileLayer.PropertyChanged -= TileLayer_PropertyChanged;
+                }
             }
 
             base.OnDispose(disposing);

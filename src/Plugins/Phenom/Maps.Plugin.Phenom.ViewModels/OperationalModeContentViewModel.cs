@@ -104,7 +104,7 @@ namespace Maps.Plugin.Phenom.ViewModels
             this.toolsManager = toolsManager;
 
             MoveToSemCommand = new MapsCommand((_) => MoveToSem(), () => MoveToSemEnabled, nameof(MoveToSemCommand));
-            ContinueOfflineCommand = new MapsCommand((_) => ContinueOffline(), nameof(MoveToSemCommand));
+            ContinueOfflineCommand = new MapsCommand((_) => ContinueOffline(), nameof(ContinueOfflineCommand));
             microscopeManager.CurrentInstrumentModeChanged += EventHandlerUpdateState;
             microscopeManager.CurrentOperationalModeChanged += EventHandlerUpdateState;
             SetupControls();
@@ -139,7 +139,9 @@ namespace Maps.Plugin.Phenom.ViewModels
             {
                 Caption = "Not connected";
                 Message = "Instrument is not connected.";
+                ProgressVisible = false;
                 MovetoSemVisible = false;
+                return;
             }
             else
             {
@@ -149,6 +151,7 @@ namespace Maps.Plugin.Phenom.ViewModels
                     case InstrumentMode.TurningOff:
                         Caption = "Instrument is off";
                         Message = "Power on the instrument to continue.";
+                        ProgressVisible = false;
                         MovetoSemVisible = false;
                         return;
                     case InstrumentMode.Error:

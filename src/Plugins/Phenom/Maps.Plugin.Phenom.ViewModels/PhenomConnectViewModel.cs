@@ -128,7 +128,7 @@ namespace Maps.Plugin.Phenom.ViewModels
             RefreshEnabled = true;
 
             // Set the control to show the user that something went wrong in the display instrument connection
-            if (SelectedPhenom == phenomSettings.DefaultPhenomInstrument)
+            if (phenomSettings.DefaultPhenomInstrument != null && SelectedPhenom == phenomSettings.DefaultPhenomInstrument)
             {
                 ConnectionErrorOccured = true;
             }
