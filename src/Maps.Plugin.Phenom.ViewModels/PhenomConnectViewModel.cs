@@ -23,13 +23,13 @@ namespace Maps.Plugin.Phenom.ViewModels
             {
                 if (Set(value, "SelectedPhenom"))
                 {
-                    var start = phenomInstrumentsManager.IsKnownInstrument(value);
+                    var isKnown = phenomInstrumentsManager.IsKnownInstrument(value);
 
                     ConnectionErrorOccured = false;
                     RecconnectRequested = value != null && phenomSettings.DefaultPhenomInstrument == value;
-                    RememberRequested = start;
-                    RememberRequestedEnabled = value != null && !start;
-                    User = start ? value.User : null;
+                    RememberRequested = isKnown;
+                    RememberRequestedEnabled = value != null && !isKnown;
+                    User = isKnown ? value.User : null;
 
                     ConnectCommand.RaiseCanExecuteChanged();
                     OnPropertyChanged("CredentialsVisible");
