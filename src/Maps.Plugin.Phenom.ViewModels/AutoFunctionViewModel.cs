@@ -157,7 +157,7 @@ namespace Maps.Plugin.Phenom.ViewModels
         {
             foreach (var mode in AvailableModeItems.Where(mode => mode != null))
             {
-                ((IDisposable)mode).Dispose();
+                mode.Dispose();
             }
             AvailableModeItems.Clear();
         }

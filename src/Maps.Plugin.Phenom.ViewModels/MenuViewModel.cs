@@ -17,7 +17,7 @@ namespace Maps.Plugin.Phenom.ViewModels
             this.serviceFactory = serviceFactory;
             dialogService = serviceFactory.GetService<IDialogService>();
             selectionService = serviceFactory.GetService<ISelectionService>();
-            selectionService.CurrentLayerChanged += selectionService_CurrentLayerChanged; ;
+            selectionService.CurrentLayerChanged += selectionService_CurrentLayerChanged;
             CurrentLayer = selectionService.CurrentLayer;
         }
 

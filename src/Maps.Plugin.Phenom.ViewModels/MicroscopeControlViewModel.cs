@@ -132,7 +132,7 @@ namespace Maps.Plugin.Phenom.ViewModels
                 return;
             }
             debounceTimer.Stop();
-            debounceTimer.Start(); ;
+            debounceTimer.Start();
         }
 
         private void DebounceTimer_Elapsed(object sender, ElapsedEventArgs e)

@@ -94,10 +94,9 @@ namespace Maps.Plugin.Phenom.ViewModels
         private void BuildListOfAutoFunctions(AutoFunctionsManager autoFunctionsManager)
         {
             ListOfAutoFunctionVMs = new ObservableCollection<AutoFunctionViewModel>();
-            foreach (var e in autoFunctionsManager.AvailableAutoFunctions)
+            foreach (var autoFunction in autoFunctionsManager.AvailableAutoFunctions)
             {
-                var af = (AutoFunction)e;
-                ListOfAutoFunctionVMs.Add(new AutoFunctionViewModel(af, PhenomAcquisitionParameters, eventAggregator));
+                ListOfAutoFunctionVMs.Add(new AutoFunctionViewModel(autoFunction, PhenomAcquisitionParameters, eventAggregator));
             }
         }
 

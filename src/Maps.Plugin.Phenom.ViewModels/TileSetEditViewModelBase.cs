@@ -116,9 +116,7 @@ namespace Maps.Plugin.Phenom.ViewModels
 					OnPropertyChanged(nameof(Resolution));
 					if (ValidateResolution(value))
 					{
-						var res = value;
-
-						CurrentTileLayer?.SetScanResolution(res.Width, res.Height);
+						CurrentTileLayer?.SetScanResolution(value.Width, value.Height);
 						if (AcquisitionParameters != null && AcquisitionParameters.Resolution != value)
 						{
 							// Avoid feedback loop. Could otherwise happen due to how data is sent to the microscope.

@@ -254,9 +254,7 @@ namespace Maps.Plugin.Phenom.ViewModels
         {
             if (UseDetector)
             {
-                var detector = DetectorModeItem;
-                var requireSed = detector?.Value.RequiresSed();
-                if (requireSed.HasValue && requireSed.Value)
+                if (DetectorModeItem?.Value.RequiresSed() == true)
                 {
                     // In case the locked detector changes at some point to FSD, the
                     // parameters object still has it locked to vacuum (not applicable)

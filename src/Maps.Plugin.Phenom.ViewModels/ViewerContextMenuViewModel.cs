@@ -108,8 +108,7 @@ namespace Maps.Plugin.Phenom.ViewModels
             }
 
             var tile = selectionService.CurrentTiles[0];
-            var destinationDir = phenomEdsDataStorageService.GetEdsProjectDataFolder(tile, layer);
-            return destinationDir;
+            return phenomEdsDataStorageService.GetEdsProjectDataFolder(tile, layer);
         }
 
         private void OpenPhenomDataDirectory()
