@@ -38,7 +38,10 @@ namespace Maps.Plugin.Phenom.Tests
             }
         }
 
-        public StringWriter Output { get; } = new StringWriter();
+        /// <summary>
+        /// What the host prints; the plug-in prints from other threads, under a lock on this writer.
+        /// </summary>
+        public StringWriter Output { get; } = new LockedStringWriter();
         public MapsHost Host { get; }
         public PhenomPlugin Plugin { get; private set; }
         public Project Project { get; }
@@ -103,6 +106,17 @@ namespace Maps.Plugin.Phenom.Tests
                 Thread.Sleep(25);
             }
             Assert.True(condition());
+        }
+
+        private sealed class LockedStringWriter : StringWriter
+        {
+            public override string ToString()
+            {
+                lock (this)
+                {
+                    return base.ToString();
+                }
+            }
         }
 
         private class ProbeJob : IJob
