@@ -89,8 +89,8 @@ namespace Maps.Plugin.Phenom.ViewModels
             ShowMsgDialog();
         }
         /// <summary>
-        /// This logic was implementis so syste don't stuck on dialog
-        /// if used change active project to empty one
+        /// This logic was implemented so the system doesn't get stuck on the dialog
+        /// if the user changes the active project to an empty one
         /// </summary>
         /// <returns></returns>
         private bool IsProjectLoaded()
